@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+
+namespace msclr {
+    namespace interop
+    {            
+        // base class for marshaling context nodes
+        internal class context_node_base
+        {   
+            /// <summary>
+            /// Shared static flag read by all derived holders.
+            /// </summary>
+            public static Boolean _Needs_Context = true;
+        }
+
+        internal class marshal_context : IDisposable
+        {    
+            /// <summary>
+            /// Nodes added here are disposed in insertion order when the context is disposed;
+            /// non-disposable entries are skipped.
+            /// </summary>
+            internal readonly LinkedList<Object> _clean_up_list = new LinkedList<Object>();
+
+            public marshal_context()
+            {
+            }
+
+            /// <summary>
+            /// A null inner pointer yields null rather than an empty string.
+            /// </summary>
+            public unsafe String ToManagedString(char** _from)
+            {
+                char* native = *_from;
+                if (native == null) { return null; }
+
+                return new String(native);
+            }
+
+            private void CleanUp()
+            {
+                LinkedList<Object>.Enumerator iter = _clean_up_list.GetEnumerator();
+                // MoveNext is checked first so an empty list disposes nothing.
+                if (iter.MoveNext())
+                {
+                    do
+                    {
+                        IDisposable cleanup = iter.Current as IDisposable;
+                        if (cleanup != null)
+                        {
+                            cleanup.Dispose();
+                        }
+                    } while (iter.MoveNext());
+                }                
+            }
+
+            protected virtual void Dispose(Boolean disposing)
+            { 
+                if (disposing)
+                {
+                    CleanUp();
+                }
+            }
+
+            public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+
+            public class StringMarshaller
+            {            
+                /// <summary>
+                /// _clean_up_list is unused because the result is a managed copy that needs no
+                /// cleanup.
+                /// </summary>
+                public static unsafe String marshal_as(char** _from, LinkedList<Object> _clean_up_list)
+                {
+                    // avoid passing null to string
+                    char* native = *_from;
+                    if (native == null) { return null; }
+                    
+                    return new String(native);
+                }            
+            }        
+            
+            public class EmptyScope
+            {
+            }
+        }
+
+
+        // holds a native buffer released through the module's allocator
+        internal class NativeBufferHolder : context_node_base, IDisposable
+        {
+            /// <summary>
+            /// Both dispose paths free this through Module1.gc, so it must come from that
+            /// allocator.
+            /// </summary>
+            private unsafe sbyte* _ptr;
+
+            private unsafe void Release()
+            {
+                Module1.gc(_ptr);
+            }
+
+            [HandleProcessCorruptedStateExceptions]
+            protected virtual unsafe void Dispose(Boolean disposing)
+            {
+                if (disposing)
+                {
+                    Module1.gc(_ptr);
+                }
+                else
+                {
+                    Release();
+                }
+            }
+
+            public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+        }
+
+
+        // holds a copy of a managed string in unmanaged Unicode memory
+        internal class UnicodeStringHolder : context_node_base, IDisposable
+        {
+            private IntPtr _ip;
+
+            public unsafe UnicodeStringHolder(char** _to_object, String _from_object)
+            {
+                // A null string gives IntPtr.Zero, which Release skips.
+                IntPtr ip = Marshal.StringToHGlobalUni(_from_object);
+                _ip = ip;
+                *_to_object = (char*)_ip.ToPointer();
+            }
+
+            private void Release()
+            {
+                if (_ip != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(_ip);
+                }
+            }
+
+            [HandleProcessCorruptedStateExceptions]
+            protected virtual void Dispose(Boolean disposing)
+            {
+                // Both branches free the same buffer; _ip is not reset, so disposing twice would
+                // free it twice.
+                if (disposing)
+                {
+                    if (_ip != IntPtr.Zero)
+                    {
+                        Marshal.FreeHGlobal(_ip);
+                    }
+                }
+                else
+                {
+                    Release();
+                }
+            }
+
+            public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+        }
+    } //interop
+} //msclr
