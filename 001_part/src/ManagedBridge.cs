@@ -230,7 +230,7 @@ public partial class ManagedBridge : IDisposable
 					// buffer must hold 256 wide chars.
 					DateTime responseLocalLastMod = response.LastModified.ToLocalTime();
 
-					Module.wcscpy_s(
+					Module1.wcscpy_s(
 						pszwModDateOut,
 						256,
 						this.to_native(responseLocalLastMod.ToString("MMMM dd, yyyy hh:mm tt")));
@@ -531,7 +531,7 @@ public partial class ManagedBridge : IDisposable
 					// lands in slots 2i and 2i+1.
 					ppCurr = &(ppAttrs[index << 1]);
 
-					Module.wcscpy_s(
+					Module1.wcscpy_s(
 						ppCurr[0],
 						256,
 						this.to_native(zAttribute));
@@ -543,7 +543,7 @@ public partial class ManagedBridge : IDisposable
 						throw new Exception("Atribute value too large in SDBGetItem()");
 					}
 
-					Module.wcscpy_s(
+					Module1.wcscpy_s(
 						ppCurr[1],
 						256,
 						this.to_native(zValue));
@@ -716,6 +716,16 @@ public partial class ManagedBridge : IDisposable
 		{
 			return new String(pwsz_native);
 		}
+	}
+
+	/// <summary>
+	/// The native copy belongs to mMarshalContext, which frees it when the bridge is disposed.
+	/// </summary>
+	unsafe private char* to_native(string managed)
+	{
+		char* native = null;
+		this.mMarshalContext._clean_up_list.AddLast(new msclr.interop.UnicodeStringHolder(&native, managed));
+		return native;
 	}
 	#endregion
 

@@ -621,6 +621,17 @@ public partial class ManagedBridge : IDisposable
 
 
     /// <summary>
+    /// The native copy is owned by mMarshalContext and freed when it is disposed.
+    /// </summary>
+    unsafe char* to_native(String s)
+    {
+        char* ptr = null;
+        mMarshalContext._clean_up_list.AddLast(new UnicodeStringHolder(&ptr, s));
+        return ptr;
+    }
+
+
+    /// <summary>
     /// Only the managed resources are released, so nothing is freed on the finalizer path.
     /// </summary>
     protected virtual void Dispose(Boolean disposing)

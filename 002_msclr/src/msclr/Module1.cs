@@ -174,3 +174,35 @@ namespace msclr {
         }
     } //interop
 } //msclr
+
+
+// the module's native helpers, in the global namespace so that both parts see them
+internal static class Module1
+{
+    /// <summary>
+    /// Copies the NUL-terminated src into dest, which holds size wide chars, as C's wcscpy_s does:
+    /// 0 on success; a source that does not fit leaves dest empty and returns ERANGE.
+    /// </summary>
+    public static unsafe Int32 wcscpy_s(char* dest, UInt32 size, char* src)
+    {
+        if (dest == null || size == 0) { return 22; /* EINVAL */ }
+        if (src == null) { dest[0] = '\0'; return 22; }
+
+        for (UInt32 i = 0; i < size; i++)
+        {
+            dest[i] = src[i];
+            if (src[i] == '\0') { return 0; }
+        }
+
+        dest[0] = '\0';
+        return 34; // ERANGE
+    }
+
+    /// <summary>
+    /// Frees a native buffer from the module's allocator.
+    /// </summary>
+    public static unsafe void gc(sbyte* ptr)
+    {
+        Marshal.FreeHGlobal((IntPtr)ptr);
+    }
+}
