@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Xunit;
 
 // Drives ManagedBridge as its native caller does: NUL-terminated char* strings, 256-wide-char
-// output buffers and HasError() after each call. Compiled into one test project per part.
+// output buffers and HasError() after each call. Compiled into one test project per part. The
+// S3 client is pointed at the S3 stand-in server, started here on a free loopback port.
 public unsafe class BridgeTests : IDisposable
 {
     static readonly String MailFolder = Path.Combine(Path.GetTempPath(), "bridge-mail-" + Guid.NewGuid().ToString("N"));
@@ -14,9 +18,17 @@ public unsafe class BridgeTests : IDisposable
     static BridgeTests()
     {
         Environment.SetEnvironmentVariable("SES_PICKUP_DIRECTORY", MailFolder);
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        String endpoint = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        S3StandIn.Start(endpoint + "/");
+        Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", endpoint);
     }
 
     readonly List<IntPtr> mNative = new List<IntPtr>();
+    readonly List<String> mFiles = new List<String>();
     readonly ManagedBridge mBridge = new ManagedBridge();
     readonly String mDomain = "domain-" + Guid.NewGuid().ToString("N");
 
@@ -43,6 +55,14 @@ public unsafe class BridgeTests : IDisposable
         return Strings(Enumerable.Repeat(new String('\0', 255), count).ToArray());
     }
 
+    String TempFile(String contents)
+    {
+        String path = Path.Combine(Path.GetTempPath(), "bridge-" + Guid.NewGuid().ToString("N"));
+        mFiles.Add(path);
+        if (contents != null) { File.WriteAllText(path, contents); }
+        return path;
+    }
+
     void Connect(String bucket, String domain)
     {
         mBridge.Connect(W("public-key"), W("private-key"), W(bucket), W(domain));
@@ -62,6 +82,7 @@ public unsafe class BridgeTests : IDisposable
     {
         mBridge.Dispose();
         foreach (IntPtr p in mNative) { Marshal.FreeHGlobal(p); }
+        foreach (String path in mFiles) { File.Delete(path); }
     }
 
     [Fact]
@@ -124,12 +145,55 @@ public unsafe class BridgeTests : IDisposable
     }
 
     [Fact]
-    public void SdbCallsFailWithoutADomain()
+    public void CallsFailForAServiceThatConnectWasNotGiven()
     {
-        Connect("bucket", null);
+        Connect(null, null);
 
         Assert.Equal(0, mBridge.SDBDoesItemExist(W("doc")));
         Assert.Equal(1, mBridge.HasError());
+        Assert.Equal(0, mBridge.S3DoesObjectExist(W("doc")));
+        Assert.Equal(1, mBridge.HasError());
+    }
+
+    [Fact]
+    public void S3ObjectIsPutFetchedDatedAndDeleted()
+    {
+        Connect("bucket", null);
+        char* key = W("docs/" + Guid.NewGuid().ToString("N") + ".txt");
+        char* putDate = Buffers(1)[0];
+        char* modDate = Buffers(1)[0];
+        String download = TempFile("an older and longer file");
+
+        mBridge.S3PutObject(key, W(TempFile("hello s3")), putDate);
+        Assert.Equal(0, mBridge.HasError());
+        DateTime uploaded = DateTime.ParseExact(new String(putDate), "MMMM dd, yyyy hh:mm tt", CultureInfo.CurrentCulture);
+        Assert.InRange(uploaded, DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(1));
+
+        Assert.Equal(1, mBridge.S3DoesObjectExist(key));
+        mBridge.S3GetObject(key, W(download));
+        Assert.Equal(0, mBridge.HasError());
+        Assert.Equal("hello s3", File.ReadAllText(download));
+        mBridge.S3GetObjectModDate(key, modDate);
+        Assert.Equal(new String(putDate), new String(modDate));
+
+        mBridge.S3DeleteObject(key);
+        Assert.Equal(0, mBridge.HasError());
+        Assert.Equal(0, mBridge.S3DoesObjectExist(key));
+        Assert.Equal(0, mBridge.HasError());
+    }
+
+    [Fact]
+    public void S3CallsFailOnAMissingLocalFileOrKey()
+    {
+        Connect("bucket", null);
+        String local = TempFile("kept");
+
+        mBridge.S3PutObject(W("docs/missing.txt"), W(TempFile(null)), null);
+        Assert.Equal(1, mBridge.HasError());
+
+        mBridge.S3GetObject(W("docs/missing.txt"), W(local));
+        Assert.Equal(1, mBridge.HasError());
+        Assert.Equal("kept", File.ReadAllText(local));
     }
 
     [Fact]
