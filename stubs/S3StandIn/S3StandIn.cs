@@ -86,15 +86,18 @@ public static class S3StandIn
                 case "GET":
                 case "HEAD":
                     lock (Objects) { Objects.TryGetValue(path, out stored); }
-                    response.StatusCode = stored == null ? 404 : 200;
-                    if (stored == null && request.HttpMethod == "GET")
+                    if (stored == null)
                     {
-                        Byte[] error = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Error><Code>NoSuchKey</Code><Message>The specified key does not exist.</Message></Error>");
-                        response.ContentType = "application/xml";
-                        response.ContentLength64 = error.Length;
-                        response.OutputStream.Write(error, 0, error.Length);
+                        response.StatusCode = 404;
+                        if (request.HttpMethod == "GET")
+                        {
+                            Byte[] error = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Error><Code>NoSuchKey</Code><Message>The specified key does not exist.</Message></Error>");
+                            response.ContentType = "application/xml";
+                            response.ContentLength64 = error.Length;
+                            response.OutputStream.Write(error, 0, error.Length);
+                        }
                     }
-                    if (stored != null)
+                    else
                     {
                         response.AddHeader("ETag", stored.ETag);
                         response.AddHeader("Last-Modified", stored.LastModified.ToString("r"));
