@@ -40,11 +40,16 @@ namespace Amazon.SimpleDB
         }
 
         /// <summary>
-        /// An Expected condition with Exists false fails the whole put when the item already has
-        /// that attribute.
+        /// A put without an item name fails, as the service's MissingParameter does. An Expected
+        /// condition with Exists false fails the whole put when the item already has that
+        /// attribute. A name/value pair the item already holds is kept once.
         /// </summary>
         public void PutAttributes(PutAttributesRequest request)
         {
+            if (request.ItemName == null)
+            {
+                throw new AmazonServiceException("The request must contain the parameter ItemName");
+            }
             var key = Tuple.Create(request.DomainName, request.ItemName);
             lock (Items)
             {
@@ -63,7 +68,10 @@ namespace Amazon.SimpleDB
                     {
                         item.RemoveAll(a => a.Name == attribute.Name);
                     }
-                    item.Add(new Model.Attribute { Name = attribute.Name, Value = attribute.Value });
+                    if (!item.Exists(a => a.Name == attribute.Name && a.Value == attribute.Value))
+                    {
+                        item.Add(new Model.Attribute { Name = attribute.Name, Value = attribute.Value });
+                    }
                 }
                 Items[key] = item;
             }

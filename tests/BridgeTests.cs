@@ -107,6 +107,13 @@ public unsafe class BridgeTests : IDisposable
         Assert.Equal(0, mBridge.SDBDoesItemExist(W("doc")));
         Assert.Equal(new[] { "title", "Notes", "size", "12", "owner", "bob" }, GetItem("renamed"));
 
+        // A rename whose write fails (no new name) and one to the same name keep the item.
+        mBridge.SDBRenameItem(W("renamed"), null);
+        Assert.Equal(1, mBridge.HasError());
+        mBridge.SDBRenameItem(W("renamed"), W("renamed"));
+        Assert.Equal(0, mBridge.HasError());
+        Assert.Equal(new[] { "title", "Notes", "size", "12", "owner", "bob" }, GetItem("renamed"));
+
         mBridge.SDBRenameItem(W("unknown"), W("other"));
         Assert.Equal(0, mBridge.HasError());
         Assert.Equal(0, mBridge.SDBDoesItemExist(W("other")));

@@ -364,14 +364,14 @@ public partial class ManagedBridge : IDisposable
 				// that we think is likely.
 				//
 
-				this.SDBDeleteItem(pszwOrigItemName);
+				this.mSDBClient.PutAttributes(putAttributesRequest);
 
-				// SDBDeleteItem stores its own exception instead of throwing, so this check is the
-				// only way to see a failed delete. The put runs only after the old item is gone.
-				// If the put then fails, the attributes survive only in memory.
-				if (this.mLastError == null)
+				// PutAttributes throws on a failure, so the old item is deleted only once its copy
+				// is written. A rename to the same name deletes nothing. SDBDeleteItem stores its
+				// own exception instead of throwing, so a failed delete shows in HasError().
+				if (putAttributesRequest.ItemName != getAttributesRequest.ItemName)
 				{
-					this.mSDBClient.PutAttributes(putAttributesRequest);
+					this.SDBDeleteItem(pszwOrigItemName);
 				}
 			}
 		}

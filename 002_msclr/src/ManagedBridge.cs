@@ -307,9 +307,9 @@ public partial class ManagedBridge : IDisposable
 
 
     /// <summary>
-    /// Rename is copy-then-delete: read with ConsistentRead, delete the old item, then write the
-    /// attributes under the new name. A failure after the delete loses the item. An item with no
-    /// attributes is left as is with no error.
+    /// Rename is copy-then-delete: read with ConsistentRead, write the attributes under the new
+    /// name, then delete the old item. A failed write leaves the old item as it was. An item with
+    /// no attributes is left as is with no error.
     /// </summary>
     public unsafe void SDBRenameItem(char* pszwOrigItemName, char* pszwNewItemName)
     {
@@ -344,9 +344,11 @@ public partial class ManagedBridge : IDisposable
 
                 putAttributesRequest.Attributes = refreshedAttributes;
 
-                // This resets mLastError and records its own failure, which gates the put below.
-                SDBDeleteItem(pszwOrigItemName);
-                if (mLastError == null) { mSDBClient.PutAttributes(putAttributesRequest); }
+                // The put throws on a failure, so the old item is deleted only once its copy is
+                // written, and a rename to the same name deletes nothing. SDBDeleteItem records its
+                // own failure in mLastError.
+                mSDBClient.PutAttributes(putAttributesRequest);
+                if (putAttributesRequest.ItemName != getAttributesRequest.ItemName) { SDBDeleteItem(pszwOrigItemName); }
             }
         }
         catch (Exception e)
