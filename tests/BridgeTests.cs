@@ -121,6 +121,9 @@ public unsafe class BridgeTests : IDisposable
         mBridge.SDBDeleteItem(W("renamed"));
         Assert.Equal(0, mBridge.HasError());
         Assert.Empty(GetItem("renamed"));
+
+        // The teardown disposes the bridge again: SDBGetItem's native strings are freed once.
+        mBridge.Dispose();
     }
 
     [Fact]

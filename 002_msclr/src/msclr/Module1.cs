@@ -151,13 +151,13 @@ namespace msclr {
             [HandleProcessCorruptedStateExceptions]
             protected virtual void Dispose(Boolean disposing)
             {
-                // Both branches free the same buffer; _ip is not reset, so disposing twice would
-                // free it twice.
+                // _ip is reset once freed, so disposing twice frees the buffer once.
                 if (disposing)
                 {
                     if (_ip != IntPtr.Zero)
                     {
                         Marshal.FreeHGlobal(_ip);
+                        _ip = IntPtr.Zero;
                     }
                 }
                 else
