@@ -56,7 +56,6 @@ public partial class ManagedBridge : IDisposable
 		char* pszwS3Bucket,
 		char* pszwSDBDomain)
 	{
-		Exception exception = null;
 		this.mLastError = null;
 
 		try
@@ -80,11 +79,10 @@ public partial class ManagedBridge : IDisposable
 			this.mSimpleEmailClient = new Amazon.SimpleEmail.AmazonSimpleEmailServiceClient(this.to_managed(pszwPublicKey), this.to_managed(pszwPrivateKey), Amazon.RegionEndpoint.USEast1);
 		}
 
-		catch (Exception Ex)
+		catch (Exception exception)
 		{
 			// If one client fails, the clients created before it stay set, and the failure is only
 			// visible through HasError().
-			exception = Ex;
 			this.mLastError = exception;
 		}
 	}

@@ -77,8 +77,6 @@ public partial class ManagedBridge : IDisposable
     /// </summary>
     public unsafe void Connect(char* pszwPublicKey, char* pszwPrivateKey, char* pszwS3Bucket, char* pszwSDBDomain)
     {
-        Exception exception = null;
-        
         mLastError = null;
         
         try
@@ -99,8 +97,7 @@ public partial class ManagedBridge : IDisposable
         }
         catch (Exception e)
         {
-            exception = e;
-            mLastError = exception;
+            mLastError = e;
         }
     }
 
