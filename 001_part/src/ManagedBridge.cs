@@ -144,7 +144,7 @@ public partial class ManagedBridge : IDisposable
 			deleteObjectRequest.BucketName = this.mS3Bucket;
 			deleteObjectRequest.Key = this.to_managed(pszwObjectKey);
 
-			Amazon.S3.Model.DeleteObjectResponse deleteObjectResponse = this.mS3Client.DeleteObject(deleteObjectRequest);
+			this.mS3Client.DeleteObject(deleteObjectRequest);
 		}
 
 		catch (Exception exception)
@@ -292,7 +292,7 @@ public partial class ManagedBridge : IDisposable
 
 			sdbRequest.DomainName = this.mSDBDomain;
 			sdbRequest.ItemName = this.to_managed(pszwItemName);
-			Amazon.SimpleDB.Model.DeleteAttributesResponse sdbResponse = this.mSDBClient.DeleteAttributes(sdbRequest);
+			this.mSDBClient.DeleteAttributes(sdbRequest);
 		}
 
 		catch (Exception exception)

@@ -159,7 +159,7 @@ public partial class ManagedBridge : IDisposable
             var request = new DeleteObjectRequest();
             request.BucketName = mS3Bucket;
             request.Key = to_managed(pszwObjectKey);
-            DeleteObjectResponse response = mS3Client.DeleteObject(request);
+            mS3Client.DeleteObject(request);
         }
         catch (Exception e)
         {
@@ -294,7 +294,7 @@ public partial class ManagedBridge : IDisposable
             var request = new DeleteAttributesRequest();
             request.DomainName = mSDBDomain;
             request.ItemName = to_managed(pszwItemName);
-            DeleteAttributesResponse response = mSDBClient.DeleteAttributes(request);
+            mSDBClient.DeleteAttributes(request);
         }
         catch (Exception e)
         {
