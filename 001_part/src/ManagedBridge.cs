@@ -257,12 +257,12 @@ public partial class ManagedBridge : IDisposable
 				// Only not-found errors are cleared. A return of 0 with HasError() == 0 means the
 				// object is absent. A return of 0 with HasError() == 1 means the check itself
 				// failed.
-				if (this.HandleFileNotFoundException(mLastError))
+				if (this.IsFileNotFoundException(mLastError))
 				{
 					this.ClearLastError();
 				}
 
-				if (HandleObjectNotFoundException(this.mLastError))
+				if (IsObjectNotFoundException(this.mLastError))
 				{
 					this.ClearLastError();
 				}
@@ -657,15 +657,15 @@ public partial class ManagedBridge : IDisposable
 	/// The bool is marshalled as a single byte for native callers.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	private bool HandleFileNotFoundException(Exception exception)
+	private bool IsFileNotFoundException(Exception exception)
 	{
-		return (exception as System.IO.FileNotFoundException) != null ? true : false;
+		return exception is System.IO.FileNotFoundException;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	private bool HandleObjectNotFoundException(Exception exception)
+	private bool IsObjectNotFoundException(Exception exception)
 	{
-		AmazonS3Exception s3Exception = (exception as AmazonS3Exception);
+		AmazonS3Exception s3Exception = exception as AmazonS3Exception;
 
 		return (s3Exception != null) && (s3Exception.StatusCode == HttpStatusCode.NotFound);
 	}
