@@ -613,12 +613,12 @@ public partial class ManagedBridge : IDisposable
 
 			Amazon.SimpleEmail.Model.Content subj = new Amazon.SimpleEmail.Model.Content(this.to_managed(subject));
 			Amazon.SimpleEmail.Model.Content textBody = new Amazon.SimpleEmail.Model.Content(bodyString);
-			Amazon.SimpleEmail.Model.Body body2 = new Amazon.SimpleEmail.Model.Body(textBody);
+			Amazon.SimpleEmail.Model.Body messageBody = new Amazon.SimpleEmail.Model.Body(textBody);
 
 			//
 			// Create a message with the specified subject and body
 			//
-			Amazon.SimpleEmail.Model.Message message = new Amazon.SimpleEmail.Model.Message(subj, body2);
+			Amazon.SimpleEmail.Model.Message message = new Amazon.SimpleEmail.Model.Message(subj, messageBody);
 
 			//
 			// Assemble the email.

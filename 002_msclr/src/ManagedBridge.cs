@@ -473,14 +473,14 @@ public partial class ManagedBridge : IDisposable
             {                
                 for (Int32 iAttr = 0; iAttr < getAttributesResult.Attributes.Count; iAttr++)
                 {
-                    var attribute = getAttributesResult.Attributes[iAttr]; String pszwAttributeName = attribute.Name; String pszwAttributeValue = attribute.Value;
+                    var attribute = getAttributesResult.Attributes[iAttr]; String attributeName = attribute.Name; String attributeValue = attribute.Value;
                     
                     // 2 * iAttr = Name, 2 * iAttr + 1 = Value
-                    if (pszwAttributeName.Length > 255) {  throw new Exception("Atribute name too large in SDBGetItem()"); }                    
-                    Module1.wcscpy_s(ppAttrs[iAttr * 2], 256u, to_native(pszwAttributeName));
+                    if (attributeName.Length > 255) {  throw new Exception("Atribute name too large in SDBGetItem()"); }                    
+                    Module1.wcscpy_s(ppAttrs[iAttr * 2], 256u, to_native(attributeName));
                     
-                    if (pszwAttributeValue.Length > 255) {  throw new Exception("Atribute value too large in SDBGetItem()");  }
-                    Module1.wcscpy_s(ppAttrs[iAttr * 2 + 1], 256u, to_native(pszwAttributeValue));
+                    if (attributeValue.Length > 255) {  throw new Exception("Atribute value too large in SDBGetItem()");  }
+                    Module1.wcscpy_s(ppAttrs[iAttr * 2 + 1], 256u, to_native(attributeValue));
                 }                
             }
         }
@@ -536,17 +536,17 @@ public partial class ManagedBridge : IDisposable
         
         try
         {
-            var destination = new List<String>();
-            destination.Add(to_managed(userEmail));
-            var dest = new Destination();
-            dest.ToAddresses = destination;
+            var toAddresses = new List<String>();
+            toAddresses.Add(to_managed(userEmail));
+            var destination = new Destination();
+            destination.ToAddresses = toAddresses;
             var content = new Content(to_managed(subject));
             String bodyString = to_managed(body);
             bodyString = bodyString.Replace("[syncID]", to_managed(syncID));
             var message = new Message(content, new Body(new Content(bodyString)));
             var request = new SendEmailRequest();
             request.Source = "do-not-reply@mailer.example";
-            request.Destination = dest;
+            request.Destination = destination;
             request.Message = message;
             mSimpleEmailClient.SendEmail(request);
         }
