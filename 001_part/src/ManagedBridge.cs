@@ -393,7 +393,7 @@ public partial class ManagedBridge : IDisposable
 			// ppAttrs is a flat array of name/value pairs, so it must hold 2 * iAttr strings.
 			// Index counts slots, not pairs. Each pair is sent in its own PutAttributes call, so a
 			// failure part way leaves the earlier pairs written.
-			for (int index = 0; index < (iAttr << 1); index += 2)
+			for (int index = 0; index < iAttr * 2; index += 2)
 			{
 				//
 				// If iNonReplaceAttr is equal to current index, we want an UpdateCondition set on the entry.
@@ -425,7 +425,7 @@ public partial class ManagedBridge : IDisposable
 				}
 
 				//
-				// Take from the two element wzAttrs array passed in, and shove it into the replace attributes list
+				// Take from the two element ppAttrs array passed in, and shove it into the replace attributes list
 				//
 
 				char **ppCurr;
@@ -459,7 +459,7 @@ public partial class ManagedBridge : IDisposable
 
 			Amazon.SimpleDB.Model.PutAttributesRequest putAttributesRequest;
 
-			for (int index = 0; index < (iAttr << 1); index += 2)
+			for (int index = 0; index < iAttr * 2; index += 2)
 			{
 				putAttributesRequest = new PutAttributesRequest();
 
@@ -527,7 +527,7 @@ public partial class ManagedBridge : IDisposable
 					char **ppCurr;
 					// The caller must supply 2 * count buffers of 256 wide chars each. Pair i
 					// lands in slots 2i and 2i+1.
-					ppCurr = &(ppAttrs[index << 1]);
+					ppCurr = &(ppAttrs[index * 2]);
 
 					Module1.wcscpy_s(
 						ppCurr[0],
@@ -743,4 +743,4 @@ public partial class ManagedBridge : IDisposable
 		GC.SuppressFinalize(this);
 	}
 	#endregion
-};
+}
