@@ -135,8 +135,7 @@ namespace msclr {
             public unsafe UnicodeStringHolder(char** _to_object, String _from_object)
             {
                 // A null string gives IntPtr.Zero, which Release skips.
-                IntPtr ip = Marshal.StringToHGlobalUni(_from_object);
-                _ip = ip;
+                _ip = Marshal.StringToHGlobalUni(_from_object);
                 *_to_object = (char*)_ip.ToPointer();
             }
 
