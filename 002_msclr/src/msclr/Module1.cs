@@ -96,14 +96,14 @@ namespace msclr {
         internal class NativeBufferHolder : context_node_base, IDisposable
         {
             /// <summary>
-            /// Both dispose paths free this through Module1.gc, so it must come from that
+            /// Both dispose paths free this through Module1.free, so it must come from that
             /// allocator.
             /// </summary>
             private unsafe sbyte* _ptr;
 
             private unsafe void Release()
             {
-                Module1.gc(_ptr);
+                Module1.free(_ptr);
             }
 
             [HandleProcessCorruptedStateExceptions]
@@ -111,7 +111,7 @@ namespace msclr {
             {
                 if (disposing)
                 {
-                    Module1.gc(_ptr);
+                    Module1.free(_ptr);
                 }
                 else
                 {
@@ -200,7 +200,7 @@ internal static class Module1
     /// <summary>
     /// Frees a native buffer from the module's allocator.
     /// </summary>
-    public static unsafe void gc(sbyte* ptr)
+    public static unsafe void free(sbyte* ptr)
     {
         Marshal.FreeHGlobal((IntPtr)ptr);
     }
